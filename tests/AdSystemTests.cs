@@ -164,11 +164,16 @@ public class AdSystemTests : IClassFixture<Backend>
 	[Fact]
 	public void ProvidersReachTheServerOnlyInTestMode()
 	{
-		System.IO.File.WriteAllText(backend.dataFile, "{\"TestMode\": true}");
 		Communicator communicator = NewCommunicator();
 		new Advertisers(communicator, new Advertisers.Params { flurryApiKey = "flurry-key", dortarexInit = true });
 		communicator.Start();
 		Pump(() => game.Count("received") == 1);
+		Refresh();
+		Assert.False(communicator.IsTestMode());
+
+		//The answer that turns test mode on comes first, so the request after it sends them
+		System.IO.File.WriteAllText(backend.dataFile, "{\"TestMode\": true}");
+		Refresh();
 		Assert.True(communicator.IsTestMode());
 		Refresh();
 		Pump(() => BackendSaid("providers:").Length > 0);
