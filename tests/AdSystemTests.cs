@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using adsystem;
+using SimpleJSON;
 using UnityEngine;
 using Xunit;
 
@@ -154,11 +155,22 @@ public class AdSystemTests : IClassFixture<Backend>
 		System.IO.File.WriteAllText(backend.dataFile, "{\"rewards\": [{\"name\": \"gold\", \"count\": 5}, {\"name\": \"gems\", \"count\": 2, \"type\": 1}]}");
 		game.refused = "gems";
 		Communicator communicator = NewCommunicator();
-		new Points(communicator, game);
+		ICommunicatorModule points = new Points(communicator, game);
 		communicator.Start();
 		Pump(() => BackendSaid("consume:").Length == 1);
 		Assert.Equal("consume: gold:5", BackendSaid("consume:")[0]);
 		Assert.Equal(1, game.Count("points gems"));
+
+		//An answer that brings as many rewards while a batch waits for the game leaves that batch to be consumed
+		Refresh();
+		JSONNode silver = JSON.Parse("{\"rewards\": [{\"name\": \"silver\", \"count\": 3}]}");
+		adSystem.executeCallbacks = EExecuteCallbacks.EXECUTE_CALLBACK_NONE;
+		points.Refresh(silver);
+		points.Refresh(silver);
+		adSystem.executeCallbacks = EExecuteCallbacks.EXECUTE_CALLBACK_ALL;
+		Pump(() => BackendSaid("consume:").Length == 2);
+		Assert.Equal("consume: silver:3", BackendSaid("consume:")[1]);
+		Assert.Equal(1, game.Count("points silver"));
 	}
 
 	[Fact]

@@ -56,7 +56,7 @@ namespace adsystem
 						return;
 					}
 					//CHECK:does app process another refresh
-					if (Interlocked.CompareExchange(ref callbacksCount, 0, rewards.Count) != 0) {
+					if (Interlocked.CompareExchange(ref callbacksCount, rewards.Count, 0) != 0) {
 						return;
 					}
 				}
