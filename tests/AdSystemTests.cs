@@ -171,6 +171,17 @@ public class AdSystemTests : IClassFixture<Backend>
 		Pump(() => BackendSaid("consume:").Length == 2);
 		Assert.Equal("consume: silver:3", BackendSaid("consume:")[1]);
 		Assert.Equal(1, game.Count("points silver"));
+
+		//A consume that fails leaves the rewards pending, so answers that bring them again don't grant them twice
+		Refresh();
+		System.IO.File.WriteAllText(backend.dataFile, "not json");
+		for (int i = 0; i < 20; ++i)
+		{
+			points.Refresh(silver);
+			adSystem.Update();
+			Thread.Sleep(50);
+		}
+		Assert.Equal(2, game.Count("points silver"));
 	}
 
 	[Fact]

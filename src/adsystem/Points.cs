@@ -154,6 +154,11 @@ namespace adsystem
 
 				string response = communicator.SendRequest(ECommands.COMMAND_MAIN, true, request);
 				string validatedResponse = communicator.GetValidatedData(response);
+				//Not consumed: the rewards stay pending, so no refresh grants them again, and the consume is sent again
+				while (validatedResponse == null) {
+					Thread.Sleep(60 * 1000);
+					validatedResponse = communicator.GetValidatedData(communicator.SendRequest(ECommands.COMMAND_MAIN, true, request));
+				}
 				if (validatedResponse != null) {
 					try {
 						JSONNode json = JSON.Parse(validatedResponse);
