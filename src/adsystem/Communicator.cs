@@ -491,6 +491,7 @@ namespace adsystem
 					{
 						listener.OnCommunicatorResponseReceiveFailed();
 					});
+					AddRefreshTask(60, false, true);
 					return;
 				}
 
