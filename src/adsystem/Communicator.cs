@@ -197,6 +197,10 @@ namespace adsystem
 		//Release (disconnect modules, cancel task or operations ..etc.)
 		public void Release()
 		{
+			lock (statesFlagsLock)
+			{
+				stateFlags |= EStateFlags.STATE_IS_RELEASED;
+			}
 			AdSystem.GetAdSystemInstance().RemoveListener(this);
 			foreach (ICommunicatorModule module in modules)
 			{
@@ -444,6 +448,8 @@ namespace adsystem
 			bool isTestMode = false;
 			lock (statesFlagsLock)
 			{
+				if ((stateFlags & EStateFlags.STATE_IS_RELEASED) == EStateFlags.STATE_IS_RELEASED) //scheduled refreshes end with Release
+					return;
 				isTestMode = (stateFlags & EStateFlags.STATE_IS_TEST_MODE) == EStateFlags.STATE_IS_TEST_MODE;
 				if (!IsConnectedToInternet()) //check if internet connection hasn't been lost
 				{
@@ -624,7 +630,8 @@ namespace adsystem
 			STATE_IS_TEST_MODE = 1 << 1,
 			STATE_IS_STARTED = 1 << 2,
 			STATE_IS_STOPPED = 1 << 3,
-			STATE_IS_CANCELED = 1 << 4
+			STATE_IS_CANCELED = 1 << 4,
+			STATE_IS_RELEASED = 1 << 5
 		}
 
 		#endregion
