@@ -133,7 +133,7 @@ namespace adsystem
 			case RuntimePlatform.WindowsPlayer:
 			case RuntimePlatform.WindowsEditor:
 				{
-					this.market = EMarket.MARKET_MAC;
+					this.market = EMarket.MARKET_WINDOWS;
 					market = "windows";
 					deviceID = SystemInfo.deviceUniqueIdentifier;
 					break;

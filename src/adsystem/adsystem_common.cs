@@ -65,7 +65,8 @@ namespace adsystem
 		MARKET_MAC,
 		MARKET_GOOGLE,
 		MARKET_APPLE,
-		MARKET_WINDOWS_PHONE
+		MARKET_WINDOWS_PHONE,
+		MARKET_WINDOWS
 	}
 
 	/// <summary>
