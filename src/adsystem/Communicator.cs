@@ -553,9 +553,11 @@ namespace adsystem
 				if (forced || refreshTaskCount <= (recursive ? 1 : 0))
 				{
 					System.Threading.Interlocked.Increment(ref refreshTaskCount);
+					System.Threading.AutoResetEvent neverSet = new System.Threading.AutoResetEvent(false);
 					System.Threading.ThreadPool.RegisterWaitForSingleObject(
-						new System.Threading.AutoResetEvent(false), (state, timeout) =>
+						neverSet, (state, timeout) =>
 						{
+							neverSet.Dispose(); //only its timeout is waited for, once
 							RefreshSession();
 							System.Threading.Interlocked.Decrement(ref refreshTaskCount);
 						},
