@@ -23,7 +23,7 @@ namespace adsystem
 
 		private const string SERVER_ADDRESS = "http://server1.example/UDS/update_hd.php";
 		
-		private readonly Communicator.Params parameters = null;
+		private readonly Params parameters = null;
 		private readonly ICommunicator listener = null;
 		
 		/* Market type is determined by device running the game (not store where it was purchased) */
@@ -40,7 +40,7 @@ namespace adsystem
 		private long stampUpdate = 0;
 
 		/* refresh handlers */
-		private Communicator.EStateFlags stateFlags = EStateFlags.STATE_EMPTY;
+		private EStateFlags stateFlags = EStateFlags.STATE_EMPTY;
 		private System.Object statesFlagsLock = new System.Object();
 		private System.Threading.EventWaitHandle statesFlagsWaitHandler = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.ManualReset);
 
@@ -55,8 +55,8 @@ namespace adsystem
 		{
 			lock (statesFlagsLock)
 			{
-				stateFlags = (Communicator.EStateFlags)((int)stateFlags & ~((int)Communicator.EStateFlags.STATE_CONNECTED_TO_INTERNET)
-					| (hasInternetConnection ? (int)Communicator.EStateFlags.STATE_CONNECTED_TO_INTERNET : 0));
+				stateFlags = stateFlags & ~EStateFlags.STATE_CONNECTED_TO_INTERNET
+					| (hasInternetConnection ? EStateFlags.STATE_CONNECTED_TO_INTERNET : EStateFlags.STATE_EMPTY);
 			}
 			if (hasInternetConnection)
 			{
@@ -113,7 +113,7 @@ namespace adsystem
 		#region Public methods
 
 		//Constructor
-		public Communicator(ICommunicator iCommunicator, Communicator.Params config)
+		public Communicator(ICommunicator iCommunicator, Params config)
 		{
 			listener = iCommunicator;
 			parameters = config;
@@ -506,8 +506,8 @@ namespace adsystem
 
 				lock (statesFlagsLock)
 				{
-					stateFlags = (Communicator.EStateFlags)((int)stateFlags & ~((int)Communicator.EStateFlags.STATE_IS_TEST_MODE)
-						| ((serverContainer["TestMode"] != null) ? (int)Communicator.EStateFlags.STATE_IS_TEST_MODE : 0));
+					stateFlags = stateFlags & ~EStateFlags.STATE_IS_TEST_MODE
+						| ((serverContainer["TestMode"] != null) ? EStateFlags.STATE_IS_TEST_MODE : EStateFlags.STATE_EMPTY);
 				}
 				foreach (ICommunicatorModule module in modules)
 				{
