@@ -121,7 +121,7 @@ namespace adsystem
 			List<PointsGroup> cons = null;
 			lock (consumed) {
 				//CHECK:is all callbacks processed with received container
-				if (!object.Equals(callbacksCount, consumed.Count)) {
+				if (callbacksCount != consumed.Count) {
 					return;
 				}
 				
@@ -144,8 +144,8 @@ namespace adsystem
 
 			ThreadPool.QueueUserWorkItem((state) =>
 			{
-				string rewardsString = String.Join(",", ((from v in cons
-				                                               select String.Format((v.type == 0 ? "{0}:{1}" : "{0}:{1}:{2}"), v.name, v.points, v.type)).ToArray<String>()));
+				string rewardsString = String.Join(",", from v in cons
+				                                               select String.Format(v.type == 0 ? "{0}:{1}" : "{0}:{1}:{2}", v.name, v.points, v.type));
 
 				Dictionary<string, string> request = new Dictionary<string, string>();
 				request.Add("consume", rewardsString);
