@@ -46,7 +46,7 @@ namespace adsystem
         
         private readonly Params parameters = null;
         private readonly Communicator communicator = null;
-        private readonly IAdvertisersService[] adverisersProviders = new IAdvertisersService[PROVIDERS_COUNT];
+        private readonly IAdvertisersService[] advertisersProviders = new IAdvertisersService[PROVIDERS_COUNT];
         
         public Advertisers(Communicator communicator, Params parameters)
 		{
@@ -58,16 +58,16 @@ namespace adsystem
             // skipped by Release and GetParameters.
             if (parameters.flurryApiKey != null)
             {
-                adverisersProviders[(int)EProviders.FLURRY] = Flurry.Initialize(this.parameters);
-                if (adverisersProviders[(int)Advertisers.EProviders.FLURRY] == null)
+                advertisersProviders[(int)EProviders.FLURRY] = Flurry.Initialize(this.parameters);
+                if (advertisersProviders[(int)EProviders.FLURRY] == null)
                 {
                     Debug.LogWarning("AdSystem: Advertisers: System could not find library for Flurry provider.");
                 }
             }
             if (parameters.dortarexInit)
             {
-                adverisersProviders[(int)EProviders.DORTAREX] = Dortarex.Initialize(this.parameters);
-                if (adverisersProviders[(int)Advertisers.EProviders.DORTAREX] == null)
+                advertisersProviders[(int)EProviders.DORTAREX] = Dortarex.Initialize(this.parameters);
+                if (advertisersProviders[(int)EProviders.DORTAREX] == null)
                 {
                     Debug.LogWarning("AdSystem: Advertisers: System could not find library for Dortarex provider.");
                 }
@@ -87,10 +87,10 @@ namespace adsystem
             // provider twice.
             for (int i = 0; i < PROVIDERS_COUNT; i++)
             {
-                if (adverisersProviders[i] != null)
+                if (advertisersProviders[i] != null)
                 {
-                    adverisersProviders[i].Release();
-                    adverisersProviders[i] = null;
+                    advertisersProviders[i].Release();
+                    advertisersProviders[i] = null;
                 }
             }
                         
@@ -115,14 +115,14 @@ namespace adsystem
                 new Dictionary<string, Dictionary<string, string>>();
 
             for (int i = 0; i != PROVIDERS_COUNT; ++i)
-                if (adverisersProviders[i] != null)
+                if (advertisersProviders[i] != null)
                 {
-                    Dictionary<string, string> params2 = adverisersProviders[i].GetParameters();
+                    Dictionary<string, string> providerParameters = advertisersProviders[i].GetParameters();
 
                     // Providers with no parameters are left out. The result may be empty but is
                     // never null.
-                    if (params2 != null)
-                        parameters.Add(kProvidersNames[i], params2);
+                    if (providerParameters != null)
+                        parameters.Add(kProvidersNames[i], providerParameters);
                 }
 
             return parameters;

@@ -159,8 +159,8 @@ namespace adsystem
 						//trick with creating GUID from MAC address
 						availableID = Utils.Base16StringToByteArray(Utils.GetMacAddress());
 					}
-					byte[] testID = Utils.ByteArrayToSha1(availableID);
-					deviceID = Utils.ByteArrayToHexString(testID);
+					byte[] hashedID = Utils.ByteArrayToSha1(availableID);
+					deviceID = Utils.ByteArrayToHexString(hashedID);
 					break;
 				}
 			case RuntimePlatform.WP8Player:
@@ -566,7 +566,7 @@ namespace adsystem
 			}
 		}
 
-		private bool AddEventsToConsume(ref Dictionary<string, string> conatainer, out Dictionary<int, int> events)
+		private bool AddEventsToConsume(ref Dictionary<string, string> container, out Dictionary<int, int> events)
 		{
 			events = null;
 			if (modules[(int)ECommunicatorModule.MODULE_EVENTS] == null)
@@ -580,13 +580,13 @@ namespace adsystem
 			if (storeLocale == null || storeLocale.Length == 0)
 				return false;
 
-			conatainer.Add("events", Utils.DictionaryToString(eventsList, ",", ":"));
-			conatainer.Add("sc", storeLocale);
+			container.Add("events", Utils.DictionaryToString(eventsList, ",", ":"));
+			container.Add("sc", storeLocale);
 			events = eventsList;
 			return true;
 		}
 
-		private bool AddIntegratedModulesAndProvidersData(ref Dictionary<string, string> conatainer)
+		private bool AddIntegratedModulesAndProvidersData(ref Dictionary<string, string> container)
 		{
 			Dictionary<string, Dictionary<string, string>> testParameters = new Dictionary<string, Dictionary<string, string>>((int)ECommunicatorModule.MODULE_SAVES + 1);
 			foreach (ICommunicatorModule module in modules)
@@ -600,22 +600,22 @@ namespace adsystem
 
 				foreach (KeyValuePair<string, Dictionary<string, string>> pair in dict)
 				{
-					Dictionary<string, string> container;
-					if (testParameters.TryGetValue(pair.Key, out container))
+					Dictionary<string, string> providerContainer;
+					if (testParameters.TryGetValue(pair.Key, out providerContainer))
 					{
-						pair.Value.ToList().ForEach(x => container[x.Key] = x.Value);
+						pair.Value.ToList().ForEach(x => providerContainer[x.Key] = x.Value);
 					}
 					else
 					{
-						container = new Dictionary<string, string>(pair.Value);
+						providerContainer = new Dictionary<string, string>(pair.Value);
 					}
-					testParameters[pair.Key] = container;
+					testParameters[pair.Key] = providerContainer;
 				}
 			}
 
 			if (testParameters.Count > 0)
 			{
-				conatainer.Add("providers", Utils.DictionaryToJsonString(testParameters));
+				container.Add("providers", Utils.DictionaryToJsonString(testParameters));
 				return true;
 			}
 
