@@ -159,12 +159,10 @@ namespace adsystem
 					Thread.Sleep(60 * 1000);
 					validatedResponse = communicator.GetValidatedData(communicator.SendRequest(ECommands.COMMAND_MAIN, true, request));
 				}
-				if (validatedResponse != null) {
-					try {
-						JSONNode json = JSON.Parse(validatedResponse);
-						currentStamp = json["Stamp"].AsInt;
-					} catch (Exception) {}
-				}
+				try {
+					JSONNode json = JSON.Parse(validatedResponse);
+					currentStamp = json["Stamp"].AsInt;
+				} catch (Exception) {}
 
 				lock (consumed) {
 					Interlocked.Exchange(ref lastConsumeTimestamp, currentStamp);
